@@ -41,8 +41,7 @@ namespace AcynSock
                 {
                     ReceiveDone.Reset();
                     this.Receive(sender);
-                    // Nothing in this class sets ReceiveDone, so the loop blocks here after the
-                    // first read until it is set from outside.
+                    // SocketShell_OnReceive sets ReceiveDone once a batch is delivered.
                     ReceiveDone.WaitOne();
                 }
             }
@@ -85,6 +84,8 @@ namespace AcynSock
 
         protected void SocketShell_OnReceive(object sender)
         {
+            // Releases ReceiveRun to issue the next read.
+            ReceiveDone.Set();
         }
 
         private void SocketShell_OnConnect(object sender)
