@@ -97,18 +97,20 @@ namespace Mischief
             string sData = System.Text.Encoding.ASCII.GetString(data);
             ArrayList listners = Regex(sData);
             NameValueCollection userlist = new System.Collections.Specialized.NameValueCollection();
+            int next = 0;
 
             for (int i = 0; i < listners.Count; i++)
             {
                 byte[] dataIP = new byte[4];
 
-                // The four address bytes sit six bytes before the first occurrence of the name
-                // text, so a name that also appears earlier in the message reads the wrong bytes.
-                int locate = sData.IndexOf(listners[i].ToString()) - 6;
+                // The four address bytes sit six bytes before the name, looked for from where the
+                // previous name ended, so a name inside an earlier one finds its own entry.
+                int locate = sData.IndexOf(listners[i].ToString(), next) - 6;
                 // Skips names too close to the start or end of the buffer to hold four address
                 // bytes, which would otherwise index out of range.
                 if (locate < 0 || locate + dataIP.Length > data.Length)
                     continue;
+                next = locate + 6 + listners[i].ToString().Length;
                 dataIP[0] = data[locate++];
                 dataIP[1] = data[locate++];
                 dataIP[2] = data[locate++];
