@@ -38,8 +38,16 @@ namespace AcynSock
 
         protected void Send(object data)
         {
-            EndPoint ep1 = SendSocket.RemoteEndPoint;
-            this.BeginSend(SendSocket, (byte[])data, ep1);
+            try
+            {
+                EndPoint ep1 = SendSocket.RemoteEndPoint;
+                this.BeginSend(SendSocket, (byte[])data, ep1);
+            }
+            catch (Exception)
+            {
+                // RemoteEndPoint throws once the connection is lost; the send then ends quietly,
+                // as the read chain does.
+            }
         }
         protected void SocketShell_OnSend(Int32 result)
         {

@@ -52,9 +52,16 @@ namespace AcynSock
 		protected void EndConnect(System.IAsyncResult ia)
 		{
 			System.Net.Sockets.Socket Wconnect = (System.Net.Sockets.Socket)ia.AsyncState;
-			Wconnect.EndConnect(ia);
-			OnConnect(Wconnect);
-			Wconnect = null;
+			try
+			{
+				Wconnect.EndConnect(ia);
+				OnConnect(Wconnect);
+				Wconnect = null;
+			}
+			catch (Exception)
+			{
+				OnError(this, EventArgs.Empty);
+			}
 		}
 
 		private void SocketBaase_OnConnect(object sender)
@@ -73,6 +80,7 @@ namespace AcynSock
 			}
 			catch (Exception)
 			{
+				OnError(this, EventArgs.Empty);
 			}
 
 		}
@@ -114,7 +122,7 @@ namespace AcynSock
 			}
 			catch (Exception)
 			{
-
+				OnError(this, EventArgs.Empty);
 			}
 		}
 
@@ -127,7 +135,7 @@ namespace AcynSock
 			}
 			catch (Exception)
 			{
-
+				OnError(this, EventArgs.Empty);
 			}
 		}
 
@@ -143,7 +151,7 @@ namespace AcynSock
 			}
 			catch (Exception)
 			{
-
+				OnError(this, EventArgs.Empty);
 			}
 
 		}

@@ -26,10 +26,19 @@ namespace AcynSock
 
         protected void Send(object data)
         {
-            // The destination is taken from SendSocket, so this needs SendSocket set and
-            // connected, which the shells' connect handlers do.
-            EndPoint ep1 = SendSocket.RemoteEndPoint;
-            this.BeginSend(SendSocket, (byte[])data, ep1);
+            try
+            {
+                // The destination is taken from SendSocket, so this needs SendSocket set and
+                // connected, which the shells' connect handlers do; once the connection is lost
+                // RemoteEndPoint throws.
+                EndPoint ep1 = SendSocket.RemoteEndPoint;
+                this.BeginSend(SendSocket, (byte[])data, ep1);
+            }
+            catch (Exception wEx)
+            {
+                if (this.OnError != null)
+                    this.OnError(this, EventArgs.Empty);
+            }
         }
 
         protected void Receive(object data)
@@ -62,13 +71,21 @@ namespace AcynSock
         protected void EndConnect(IAsyncResult ia)
         {
             Socket wSock = (Socket)ia.AsyncState;
-            // EndConnect throws here if the connection failed, and nothing catches it, so
-            // OnConnect is raised only on success.
-            wSock.EndConnect(ia);
+            try
+            {
+                // EndConnect throws here if the connection failed, so OnConnect is raised only on
+                // success and OnError otherwise.
+                wSock.EndConnect(ia);
 
-            // Throws NullReferenceException if no handler is attached to OnConnect.
-            this.OnConnect(wSock);
-            wSock = null;
+                // Throws NullReferenceException if no handler is attached to OnConnect.
+                this.OnConnect(wSock);
+                wSock = null;
+            }
+            catch (Exception wEx)
+            {
+                if (this.OnError != null)
+                    this.OnError(this, EventArgs.Empty);
+            }
         }
 
         protected void BeginRead(Socket wSock, EndPoint wDest)
@@ -82,7 +99,10 @@ namespace AcynSock
                     ref sr.ep, new AsyncCallback(this.EndRead), sr);
             }
             catch (Exception wEx)
-            { }
+            {
+                if (this.OnError != null)
+                    this.OnError(this, EventArgs.Empty);
+            }
         }
 
         protected void EndRead(IAsyncResult ia)
@@ -124,7 +144,10 @@ namespace AcynSock
                 }
             }
             catch (Exception wEx)
-            { }
+            {
+                if (this.OnError != null)
+                    this.OnError(this, EventArgs.Empty);
+            }
         }
 
         protected void BeginSend(Socket wSock, byte[] sbuffer, EndPoint eDest)
@@ -137,6 +160,8 @@ namespace AcynSock
             }
             catch (Exception wEx)
             {
+                if (this.OnError != null)
+                    this.OnError(this, EventArgs.Empty);
             }
         }
 
@@ -155,6 +180,8 @@ namespace AcynSock
             }
             catch (Exception wEx)
             {
+                if (this.OnError != null)
+                    this.OnError(this, EventArgs.Empty);
             }
         }
 
