@@ -13,7 +13,7 @@ namespace AcynSock
         protected Socket s1, ReceiveSocket, SendSocket;
         protected Thread SendThread, ReceiveThread;
         protected static ManualResetEvent SendDone = new ManualResetEvent(false);
-        protected static ManualResetEvent ReceiveDone = new ManualResetEvent(false);
+        protected ManualResetEvent ReceiveDone = new ManualResetEvent(false);
         protected Boolean bcontinue;
 
         protected void Initialization()
@@ -105,9 +105,13 @@ namespace AcynSock
             // The loop is aborted before the sockets are shut down.
             ReceiveThread.Abort();
             ReceiveSocket.Shutdown(SocketShutdown.Both);
-            // All three fields normally hold the same socket, so it is shut down more than once.
-            SendSocket.Shutdown(SocketShutdown.Both);
-            s1.Shutdown(SocketShutdown.Both);
+            // All three fields normally hold the same socket, which is shut down once: the read
+            // pending on it can end at the first Shutdown and mark it not connected, and a second
+            // Shutdown would then throw.
+            if (SendSocket != ReceiveSocket)
+                SendSocket.Shutdown(SocketShutdown.Both);
+            if (s1 != ReceiveSocket && s1 != SendSocket)
+                s1.Shutdown(SocketShutdown.Both);
             this.BeginDisconnect(s1);
         }
 
@@ -125,8 +129,9 @@ namespace AcynSock
             if (ReceiveThread != null)
             {
                 // The loop is stopped three ways: flag cleared, wait released, then abort, so it
-                // ends whether it is waiting or running.
-                if (ReceiveThread.ThreadState == ThreadState.Running || ReceiveThread.ThreadState == ThreadState.WaitSleepJoin)
+                // ends whether it is waiting or running. The Background flag is masked off first.
+                ThreadState state = ReceiveThread.ThreadState & ~ThreadState.Background;
+                if (state == ThreadState.Running || state == ThreadState.WaitSleepJoin)
                 {
                     bcontinue = false;
                     ReceiveDone.Set();
