@@ -90,8 +90,9 @@ namespace AcynSock
             Socket wwSocket = (Socket)sender;
             ReceiveSocket = wwSocket;
             SendSocket = wwSocket;
-            // A thread cannot be started twice, so a stopped one is replaced before reconnecting.
-            if (ReceiveThread.ThreadState == ThreadState.Stopped)
+            // A thread cannot be started twice, so a stopped one is replaced before reconnecting;
+            // its state may carry other flags beside Stopped.
+            if ((ReceiveThread.ThreadState & ThreadState.Stopped) != 0)
             {
                 ReceiveThread = new Thread(new ParameterizedThreadStart(ReceiveRun));
             }

@@ -29,8 +29,8 @@ namespace AcynSock
 
 		/// <summary>
 		/// Attaches default handlers so OnConnect and OnDisconnect have a subscriber, since raising
-		/// an event with none throws NullReferenceException. The disconnect handler closes the
-		/// socket.
+		/// an event with none throws NullReferenceException. The disconnect handler leaves the
+		/// socket open for a later connection; the shell's Dispose closes it.
 		/// </summary>
 		protected void SocketBaasec()
 		{
@@ -181,8 +181,7 @@ namespace AcynSock
 
 		private void SocketBaase_OnDisconnect(object sender)
 		{
-			System.Net.Sockets.Socket wSock = (System.Net.Sockets.Socket)sender;
-			wSock.Close();
+
 		}
 
 		protected override void Dispose(bool disposing)

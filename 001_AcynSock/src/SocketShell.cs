@@ -13,12 +13,15 @@ namespace AcynSock
         protected Socket s1, ReceiveSocket, SendSocket;
 
         /// <summary>
-        /// Only drops the socket references; s1 is neither disconnected nor closed here.
+        /// Closes s1 and drops the socket references.
         /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (s1 != null)
+            {
+                s1.Close();
                 s1 = null;
+            }
 
             if (ReceiveSocket != null)
                 ReceiveSocket = null;

@@ -93,6 +93,10 @@ namespace AcynSock
             Socket wwSocket = (Socket)sender;
             ReceiveSocket = wwSocket;
             SendSocket = wwSocket;
+            // A thread cannot be started twice, so one stopped by Disconnect is replaced before
+            // reconnecting.
+            if ((ReceiveThread.ThreadState & ThreadState.Stopped) != 0)
+                ReceiveThread = new Thread(new ParameterizedThreadStart(ReceiveRun));
             // Receiving starts only once connected, with the connected socket as the loop
             // argument.
             ReceiveThread.Start(ReceiveSocket);
