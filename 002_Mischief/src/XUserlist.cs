@@ -167,9 +167,9 @@ namespace Mischief
 
             string[] users = new string[userlist.Count];
             userlist.CopyTo(users, 0);
-            // Throws if no listener has subscribed, because the delegate is invoked without a null
-            // check.
-            VCUserListHandler(users);
+            // Raised only when a listener has subscribed.
+            if (VCUserListHandler != null)
+                VCUserListHandler(users);
 
         }
         private void TCP_UserLeave(byte[] data)
@@ -186,7 +186,8 @@ namespace Mischief
 
             userlist.Remove(uip);
             revuserlist.Remove(uname);
-            VCUserLeaveHandler(uname);
+            if (VCUserLeaveHandler != null)
+                VCUserLeaveHandler(uname);
         }
 
         private void TCP_UserJoin(byte[] data)
@@ -205,7 +206,8 @@ namespace Mischief
             // name.
             newUser = parseListners(data, true);
             revuserlist.Add(newUser);//Add the reverse
-            VCUserJoinHandler(name);
+            if (VCUserJoinHandler != null)
+                VCUserJoinHandler(name);
         }
         /// <summary>
         /// Reports every remaining participant as leaving before clearing, so listeners end with an
@@ -216,7 +218,8 @@ namespace Mischief
         {
             for (int i = 0; i < userlist.Count; i++)
             {
-                VCUserLeaveHandler(userlist[i]);
+                if (VCUserLeaveHandler != null)
+                    VCUserLeaveHandler(userlist[i]);
             }
             userlist.Clear();
             userlist = null;
