@@ -39,8 +39,8 @@ namespace Tests
 
         public void Dispose()
         {
-            server.Close();
             tcp.Dispose();
+            server.Close();
         }
 
         [Fact]
@@ -83,6 +83,20 @@ namespace Tests
             Assert.Equal(2, users.userlist.Count);
             Assert.Equal("dave", users.userlist["127-0-0-5"]);
             Assert.Equal(2, users.revuserlist.Count);
+        }
+
+        [Fact]
+        public void MessagesWithoutListenersStillKeepTheUsers()
+        {
+            XUserlist quiet = new XUserlist(tcp);
+            Send(Message(1, Entry("127.0.0.1", "alice")), Message(3, Entry("127.0.0.1", "alice")),
+                Message(2, Entry("127.0.0.6", "erin")));
+            Assert.Equal("users: alice", Next());
+            Assert.Equal("left: alice", Next());
+            Assert.Equal("joined: erin", Next());
+            // The lists handle each message in turn, so by the join the quiet one has had the leave.
+            Assert.Null(quiet.userlist["127-0-0-1"]);
+            quiet.Dispose();
         }
 
         private void Users_VCUserList(string[] names)
