@@ -19,7 +19,7 @@ namespace AcynSock
         protected void Initialization()
         {
             InitializeComponent();
-            SocketBaasec();
+            AttachDefaultHandlers();
             OnConnect += new objeventhandler(SocketShell_OnConnect);
             OnReceive += new objeventhandler(SocketShell_OnReceive);
             OnSend += new inteventhandler(SocketShell_OnSend);

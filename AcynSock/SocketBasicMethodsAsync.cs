@@ -32,10 +32,10 @@ namespace AcynSock
 		/// an event with none throws NullReferenceException. The disconnect handler leaves the
 		/// socket open for a later connection; the shell's Dispose closes it.
 		/// </summary>
-		protected void SocketBaasec()
+		protected void AttachDefaultHandlers()
 		{
-			OnConnect += new objeventhandler(SocketBaase_OnConnect);
-			OnDisconnect += new objeventhandler(SocketBaase_OnDisconnect);
+			OnConnect += new objeventhandler(SocketBasicMethodsAsync_OnConnect);
+			OnDisconnect += new objeventhandler(SocketBasicMethodsAsync_OnDisconnect);
 			OnError += new EventHandler(SocketBasicMethodsAsync_OnError);
 		}
 
@@ -64,7 +64,7 @@ namespace AcynSock
 			}
 		}
 
-		private void SocketBaase_OnConnect(object sender)
+		private void SocketBasicMethodsAsync_OnConnect(object sender)
 		{
 
 		}
@@ -144,9 +144,9 @@ namespace AcynSock
 			System.Net.Sockets.Socket Wsend = (System.Net.Sockets.Socket)ia.AsyncState;
 			try
 			{
-				int randomCount = Wsend.EndSendTo(ia);
+				int sent = Wsend.EndSendTo(ia);
 				// Reports the number of bytes actually sent.
-				OnSend(randomCount);
+				OnSend(sent);
 				Wsend = null;
 			}
 			catch (Exception)
@@ -179,7 +179,7 @@ namespace AcynSock
 			{ }
 		}
 
-		private void SocketBaase_OnDisconnect(object sender)
+		private void SocketBasicMethodsAsync_OnDisconnect(object sender)
 		{
 
 		}

@@ -171,10 +171,10 @@ namespace AcynSock
 
             try
             {
-                int i333 = wSock.EndSendTo(ia);
+                int sent = wSock.EndSendTo(ia);
 
                 // Reports the byte count EndSendTo returned.
-                this.OnSend(i333);
+                this.OnSend(sent);
 
                 wSock = null;
             }
