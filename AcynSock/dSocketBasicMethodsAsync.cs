@@ -34,7 +34,7 @@ namespace AcynSock
                 EndPoint ep1 = SendSocket.RemoteEndPoint;
                 this.BeginSend(SendSocket, (byte[])data, ep1);
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
                 if (this.OnError != null)
                     this.OnError(this, EventArgs.Empty);
@@ -81,7 +81,7 @@ namespace AcynSock
                 this.OnConnect(wSock);
                 wSock = null;
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
                 if (this.OnError != null)
                     this.OnError(this, EventArgs.Empty);
@@ -98,7 +98,7 @@ namespace AcynSock
                 wSock.BeginReceiveFrom(sr.buffer, 0, sr.buffer.Length, SocketFlags.None,
                     ref sr.ep, new AsyncCallback(this.EndRead), sr);
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
                 if (this.OnError != null)
                     this.OnError(this, EventArgs.Empty);
@@ -143,7 +143,7 @@ namespace AcynSock
                     }
                 }
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
                 if (this.OnError != null)
                     this.OnError(this, EventArgs.Empty);
@@ -158,7 +158,7 @@ namespace AcynSock
                 wSock.BeginSendTo(sbuffer, 0, sbuffer.Length, SocketFlags.None, eDest,
                     new AsyncCallback(this.EndSend), wSock);
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
                 if (this.OnError != null)
                     this.OnError(this, EventArgs.Empty);
@@ -178,7 +178,7 @@ namespace AcynSock
 
                 wSock = null;
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
                 if (this.OnError != null)
                     this.OnError(this, EventArgs.Empty);
@@ -192,7 +192,7 @@ namespace AcynSock
                 // Passing true lets the socket be reused for a later connect.
                 wSock.BeginDisconnect(true, new AsyncCallback(this.EndDisconnect), wSock);
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
             }
         }
@@ -208,7 +208,7 @@ namespace AcynSock
                 // throws and the catch swallows it.
                 this.OnDisconnect(wSock);
             }
-            catch (Exception wEx)
+            catch (Exception)
             {
             }
         }
