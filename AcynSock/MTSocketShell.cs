@@ -40,8 +40,7 @@ namespace AcynSock
         {
             try
             {
-                EndPoint ep1 = SendSocket.RemoteEndPoint;
-                this.BeginSend(SendSocket, (byte[])data, ep1);
+                this.BeginSend(SendSocket, (byte[])data, SendSocket.RemoteEndPoint);
             }
             catch (Exception)
             {
@@ -55,8 +54,7 @@ namespace AcynSock
         }
         protected void Receive(object data)
         {
-            EndPoint ep2 = SendSocket.RemoteEndPoint;
-            this.BeginRead(ReceiveSocket, ep2);
+            this.BeginRead(ReceiveSocket, SendSocket.RemoteEndPoint);
         }
         protected void SocketShell_OnReceive(object sender)
         {

@@ -56,8 +56,7 @@ namespace AcynSock
         {
             try
             {
-                EndPoint ep1 = SendSocket.RemoteEndPoint;
-                this.BeginSend(SendSocket, (byte[])data, ep1);
+                this.BeginSend(SendSocket, (byte[])data, SendSocket.RemoteEndPoint);
             }
             catch (Exception)
             {
@@ -75,8 +74,7 @@ namespace AcynSock
             // connection drops.
             if (ReceiveSocket != null && ReceiveSocket.Connected)
             {
-                EndPoint ep2 = ReceiveSocket.RemoteEndPoint;
-                this.BeginRead(ReceiveSocket, ep2);
+                this.BeginRead(ReceiveSocket, ReceiveSocket.RemoteEndPoint);
             }
         }
         protected void SocketShell_OnReceive(object sender)

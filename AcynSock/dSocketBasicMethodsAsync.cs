@@ -31,8 +31,7 @@ namespace AcynSock
                 // The destination is taken from SendSocket, so this needs SendSocket set and
                 // connected, which the shells' connect handlers do; once the connection is lost
                 // RemoteEndPoint throws.
-                EndPoint ep1 = SendSocket.RemoteEndPoint;
-                this.BeginSend(SendSocket, (byte[])data, ep1);
+                this.BeginSend(SendSocket, (byte[])data, SendSocket.RemoteEndPoint);
             }
             catch (Exception)
             {
@@ -45,8 +44,7 @@ namespace AcynSock
         {
             // The endpoint comes from SendSocket while the read goes on ReceiveSocket; the shells
             // assign both to the same connected socket.
-            EndPoint ep2 = SendSocket.RemoteEndPoint;
-            this.BeginRead(ReceiveSocket, ep2);
+            this.BeginRead(ReceiveSocket, SendSocket.RemoteEndPoint);
         }
 
         protected void Connect(string host, Int32 port)
@@ -204,7 +202,7 @@ namespace AcynSock
             try
             {
                 wSock.EndDisconnect(ia);
-                // OnDisconnect has no subscriber in the shown shells; with none attached this
+                // OnDisconnect has no subscriber in the d shells; with none attached this
                 // throws and the catch swallows it.
                 this.OnDisconnect(wSock);
             }
